@@ -1,0 +1,8 @@
+namespace DRM_X5Client
+{
+    public enum UiLanguage
+    {
+        English,
+        Chinese
+    }
+}
