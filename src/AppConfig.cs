@@ -33,6 +33,9 @@ namespace DRM_X5Client
         /// </summary>
         public Dictionary<ServerKind, string> AuthByServer { get; } = new Dictionary<ServerKind, string>();
 
+        /// <summary>License web service address; blank keeps ServerHelper.ToEndpoint's.</summary>
+        public string ServiceEndpoint { get; set; } = "";
+
         /// <summary>Output root folder.</summary>
         public string OutputFolder { get; set; } = "";
 
@@ -96,6 +99,7 @@ namespace DRM_X5Client
                         cfg.Language = ParseEnum<UiLanguage>(Attr(root, "language", ""), UiLanguage.English);
                         cfg.EncryptedAuth = Attr(root, "encryptedAuth", "");
                         cfg.OutputFolder = Attr(root, "outputFolder", "");
+                        cfg.ServiceEndpoint = Attr(root, "serviceEndpoint", "");
                         // A non-numeric value gives the default before clamping, so "abc" gives 2
                         // and "7" gives 4.
                         cfg.Concurrency = ClampConcurrency(ParseInt(Attr(root, "concurrency", ""), DefaultConcurrency));
@@ -157,6 +161,7 @@ namespace DRM_X5Client
                     new XAttribute("language", Language.ToString()),
                     new XAttribute("encryptedAuth", GetEncryptedAuth(LastServer)),
                     new XAttribute("outputFolder", OutputFolder ?? ""),
+                    new XAttribute("serviceEndpoint", ServiceEndpoint ?? ""),
                     new XAttribute("concurrency", Concurrency.ToString())
                 };
                 // Persist every saved per-server credential so switching

@@ -44,9 +44,12 @@ namespace DRM_X5Client
         readonly ConcurrentDictionary<string, string> _profileCache
             = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
 
-        public DrmXService(ServerKind server)
+        /// <summary>
+        /// A non-blank endpoint (AppConfig.ServiceEndpoint) replaces the server's own address.
+        /// </summary>
+        public DrmXService(ServerKind server, string endpoint = "")
         {
-            _endpoint = ServerHelper.ToEndpoint(server);
+            _endpoint = string.IsNullOrWhiteSpace(endpoint) ? ServerHelper.ToEndpoint(server) : endpoint.Trim();
         }
 
         public string Endpoint

@@ -398,7 +398,7 @@ namespace DRM_X5Client
             {
                 try
                 {
-                    DrmXService svc = new DrmXService(server);
+                    DrmXService svc = new DrmXService(server, _cfg.ServiceEndpoint);
                     accountId = svc.WebServiceLogin(email, auth);
                 }
                 catch (System.Net.WebException wex)

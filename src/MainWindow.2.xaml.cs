@@ -40,7 +40,7 @@ namespace DRM_X5Client
         {
             _cfg = cfg ?? new AppConfig();
             _session = session;
-            _service = new DrmXService(session.Server);
+            _service = new DrmXService(session.Server, _cfg.ServiceEndpoint);
             InitializeComponent();
             Icon = AppIcon.GetIcon();
             _outputFolder = (_cfg.OutputFolder ?? "").Trim();

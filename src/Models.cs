@@ -1,12 +1,5 @@
 namespace DRM_X5Client
 {
-    // 服务器选项：CN 与 COM。
-    public enum ServerKind
-    {
-        China,
-        International,
-    }
-
     public static class ServerHelper
     {
         // 服务器对应的 DomainCode。
