@@ -362,6 +362,7 @@ namespace DRM_X5Client
         {
             if (_running) return;
             btnRefreshProfiles.IsEnabled = false;
+            string previousId = SelectedProfileId();
             cboProfile.Items.Clear();
             cboProfile.Items.Add(L("Main.LoadingProfiles"));
             cboProfile.SelectedIndex = 0;
@@ -388,7 +389,7 @@ namespace DRM_X5Client
             // The list is replaced even on error, leaving it empty so the profile combo stays
             // disabled and Encrypt cannot start with a stale profile.
             _profiles = list;
-            ReloadProfileCombo();
+            ReloadProfileCombo(previousId);
             btnRefreshProfiles.IsEnabled = true;
 
             if (errorText.Length > 0)
@@ -419,11 +420,12 @@ namespace DRM_X5Client
             UpdateProfileHint();
         }
 
-        private void ReloadProfileCombo()
+        private void ReloadProfileCombo(string previousId = null)
         {
             // The previous selection is looked up by id, not by object, because a reload creates
-            // new profile objects; if the id is gone the placeholder is selected.
-            string previousId = SelectedProfileId();
+            // new profile objects; if the id is gone the placeholder is selected. A caller that has
+            // already cleared the combo passes the id it read before.
+            if (previousId == null) previousId = SelectedProfileId();
             cboProfile.Items.Clear();
             cboProfile.Items.Add(L("Main.ProfilePlaceholder"));
             foreach (var p in _profiles)
