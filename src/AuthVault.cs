@@ -7,8 +7,9 @@ namespace DRM_X5Client
 {
     /// <summary>
     /// Encrypts the stored auth code with keys derived from this machine's identity plus the email,
-    /// so the blob only decrypts on the same machine for the same email. Every failure path returns
-    /// "" instead of throwing.
+    /// then seals the result to the current Windows user (DPAPI), so the blob only decrypts for the
+    /// same user on the same machine for the same email. Every failure path returns "" instead of
+    /// throwing.
     /// </summary>
     public static class AuthVault
     {
@@ -24,8 +25,8 @@ namespace DRM_X5Client
         const int IvLength = 16;
 
         /// <summary>
-        /// Blob layout after base64: 16-byte IV, then 32-byte HMAC-SHA256, then AES-CBC ciphertext.
-        /// Unprotect slices in exactly this order.
+        /// Blob layout after base64 and the DPAPI unseal: 16-byte IV, then 32-byte HMAC-SHA256, then
+        /// AES-CBC ciphertext. Unprotect slices in exactly this order.
         /// </summary>
         public static string Protect(string plainText, string email)
         {
@@ -64,7 +65,7 @@ namespace DRM_X5Client
                 var mac = ComputeHmac(DeriveMacKey(email), Concat(iv, cipher));
 
                 var blob = Concat(iv, mac, cipher);
-                return Convert.ToBase64String(blob);
+                return Convert.ToBase64String(ProtectedData.Protect(blob, null, DataProtectionScope.CurrentUser));
             }
             catch
             {
@@ -74,7 +75,7 @@ namespace DRM_X5Client
 
         /// <summary>
         /// Returns "" for empty input, bad base64, a short blob, a MAC mismatch or a decrypt error.
-        /// A changed email, machine identity or salt all end up as "".
+        /// A changed user, email, machine identity or salt all end up as "".
         /// </summary>
         public static string Unprotect(string blob, string email)
         {
@@ -86,6 +87,15 @@ namespace DRM_X5Client
             try
             {
                 var data = Convert.FromBase64String(blob);
+                try
+                {
+                    data = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
+                }
+                catch (CryptographicException)
+                {
+                    // A blob saved before the DPAPI seal is read as it is; the next remembered sign-in
+                    // seals it.
+                }
                 // Needs more than 48 bytes (16 + 32); with PKCS7 any real ciphertext is at least
                 // one 16-byte block, so a valid blob is 64 bytes or more.
                 if (data.Length <= IvLength + HmacLength)

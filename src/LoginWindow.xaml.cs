@@ -381,7 +381,7 @@ namespace DRM_X5Client
             if (auth.Length == 0)
             {
                 ShowStatus("Login.ErrAuth");
-                txtAuthStr.Focus();
+                if (btnShowAuth.IsChecked == true) txtAuthStrPlain.Focus(); else txtAuthStr.Focus();
                 return;
             }
 
@@ -462,8 +462,16 @@ namespace DRM_X5Client
                 {
                     ShowStatus(errorKey);
                 }
-                txtAuthStr.SelectAll();
-                txtAuthStr.Focus();
+                if (btnShowAuth.IsChecked == true)
+                {
+                    txtAuthStrPlain.SelectAll();
+                    txtAuthStrPlain.Focus();
+                }
+                else
+                {
+                    txtAuthStr.SelectAll();
+                    txtAuthStr.Focus();
+                }
             }
         }
 

@@ -35,7 +35,7 @@ namespace MediaPackager.Tests
             Assert.Equal("", AuthVault.Unprotect(blob, "b@example.com"));
             Assert.Equal("", AuthVault.Protect("", "a@example.com"));
             byte[] raw = Convert.FromBase64String(blob);
-            raw[raw.Length - 1] ^= 1;
+            raw[0] ^= 1;
             Assert.Equal("", AuthVault.Unprotect(Convert.ToBase64String(raw), "a@example.com"));
         }
 
