@@ -72,7 +72,7 @@ namespace DRM_X5Client
             try
             {
                 StreamResourceInfo info = Application.GetResourceStream(
-                    new Uri("pack://application:,,,/DRM-X5MediaPackager.ico", UriKind.Absolute));
+                    new Uri("pack://application:,,,/" + ResourceName, UriKind.Absolute));
                 if (info != null) return info.Stream;
             }
             catch { }

@@ -14,8 +14,8 @@ namespace DRM_X5Client
         public LoginSession Session => _session;
 
         // 语言选择：-1 表示自动跟随服务器，0=英文，1=中文。下拉框索引 = 此值 + 1。
-        private int _languageSelection = -1;       // -1=自动(跟随服务器) 0=English 1=中文
-        private const int AutoLanguageIndex = -1;
+        private int _languageSelection = AutoLanguageSelection;       // -1=自动(跟随服务器) 0=English 1=中文
+        private const int AutoLanguageSelection = -1;
         private bool _busy;
         /// <summary>
         /// While set, selection, check and focus handlers return at once, so that refilling or
@@ -102,7 +102,7 @@ namespace DRM_X5Client
             }
             else
             {
-                _languageSelection = -1;
+                _languageSelection = AutoLanguageSelection;
             }
             cboLanguage.SelectedIndex = _languageSelection + 1;
         }
@@ -254,7 +254,7 @@ namespace DRM_X5Client
             if (_applying) return;
 
             // 仅“自动 → 跟随服务器”时才随服务器联动界面语言。
-            if (_languageSelection == -1) ApplyLanguage();
+            if (_languageSelection == AutoLanguageSelection) ApplyLanguage();
 
             // 切换服务器时还原该服务器对应的授权密钥（若未保存或尚未填写则保持/清空）。
             OnCredentialContextChanged();

@@ -33,7 +33,7 @@ namespace DRM_X5Client
         private CancellationTokenSource _cancelSource;
         private string _lastOutputFolder = "";
         private string _outputFolder = "";
-        private int _concurrency = 2;
+        private int _concurrency = AppConfig.DefaultConcurrency;
         private bool _suppressConcurrency;
 
         public MainWindow(AppConfig cfg, LoginSession session)
@@ -76,17 +76,17 @@ namespace DRM_X5Client
             if (!string.IsNullOrWhiteSpace(_cfg.PackagerPath)) candidates.Add(_cfg.PackagerPath);
 
             var baseDir = AppContext.BaseDirectory;
-            candidates.Add(Path.Combine(baseDir, "DRM-X5Packager.exe"));
-            candidates.Add(Path.Combine(baseDir, "packager", "DRM-X5Packager.exe"));
-            candidates.Add(Path.Combine(baseDir, "bin", "DRM-X5Packager.exe"));
+            candidates.Add(Path.Combine(baseDir, PackagerRunner.PackagerFileName));
+            candidates.Add(Path.Combine(baseDir, "packager", PackagerRunner.PackagerFileName));
+            candidates.Add(Path.Combine(baseDir, "bin", PackagerRunner.PackagerFileName));
 
             // The trailing separator is removed first because GetDirectoryName on a path ending in
             // a separator returns that same folder, not its parent.
             var parent = Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar));
             if (!string.IsNullOrEmpty(parent))
             {
-                candidates.Add(Path.Combine(parent, "DRM-X5Packager.exe"));
-                candidates.Add(Path.Combine(parent, "packager", "DRM-X5Packager.exe"));
+                candidates.Add(Path.Combine(parent, PackagerRunner.PackagerFileName));
+                candidates.Add(Path.Combine(parent, "packager", PackagerRunner.PackagerFileName));
             }
 
             foreach (var c in candidates)
@@ -213,7 +213,7 @@ namespace DRM_X5Client
         {
             // The combo offers 1 up to the processor count, capped at 4; on a two-core machine
             // only 1 and 2 are listed.
-            int max = Math.Min(4, Math.Max(1, Environment.ProcessorCount));
+            int max = Math.Min(AppConfig.MaxConcurrency, Math.Max(1, Environment.ProcessorCount));
             // Suppressed while the list is rebuilt because Clear and SelectedIndex raise
             // SelectionChanged, which would otherwise save a transient value to the config.
             _suppressConcurrency = true;
