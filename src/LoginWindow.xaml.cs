@@ -239,7 +239,7 @@ namespace DRM_X5Client
             chkRemember.IsEnabled = !busy;
             btnShowAuth.IsEnabled = !busy;
             btnSignIn.Content = busy ? AppStrings.L("Login.SigningIn") : AppStrings.L("Login.SignIn");
-            Cursor = busy ? System.Windows.Input.Cursors.Wait : System.Windows.Input.Cursors.Arrow;
+            Cursor = busy ? Cursors.Wait : Cursors.Arrow;
         }
 
         private void cboLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)

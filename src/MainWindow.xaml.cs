@@ -944,9 +944,6 @@ namespace DRM_X5Client
 
                 string inputPath = item.InputPath;
                 string outputPath = item.OutputPath;
-                string profileParam = encryptedParam;
-                string packagerPath = packager;
-                string domainCode = serverCode;
 
                 PackagerResult packagerResult = null;
                 // The packager is started off the UI thread; the token is passed in so a stop can
@@ -954,7 +951,7 @@ namespace DRM_X5Client
                 // reading item fields while the UI may change them.
                 await Task.Run(delegate()
                 {
-                    packagerResult = PackagerRunner.Run(packagerPath, domainCode, profileParam, inputPath, outputPath, 0, token);
+                    packagerResult = PackagerRunner.Run(packager, serverCode, encryptedParam, inputPath, outputPath, 0, token);
                 });
 
                 // Run returning null is treated as a process-level failure, distinct from a
